@@ -41,6 +41,7 @@ public sealed class MishimaDbOutbox : IOutbox
         this._database = database;
         this._writeTransaction = writeTransaction;
         this._logicalTypeName = logicalTypeName;
+        database.EnsureType(logicalTypeName, MishimaDbOutboxSchemas.CreateOutboxMessageType());
     }
 
     /// <inheritdoc />
