@@ -74,10 +74,10 @@ public sealed class MishimaDbOutbox : IOutbox
             // left to the caller that owns it.
             if (this._writeTransaction is not null)
             {
-                Result.Result direct = this._writeTransaction.TryInsertRow(this._logicalTypeName, cells);
-                if (direct.IsError(out IError? directError))
+                Result.Result append = this._writeTransaction.TryInsertRow(this._logicalTypeName, cells);
+                if (append.IsError(out IError? appendError))
                 {
-                    return Task.FromResult(Result.Result.Error(directError!));
+                    return Task.FromResult(Result.Result.Error(appendError!));
                 }
 
                 return Task.FromResult(Result.Result.Success());
