@@ -8,7 +8,7 @@ using Xunit;
 namespace Velreza.Outbox.MishimaDb.Tests;
 
 /// <summary>
-/// One test a job, through <see cref="MishimaDbOutbox"/> over the MishimaDb stand-in.
+/// Tests of <see cref="MishimaDbOutbox"/> over the MishimaDb stand-in.
 /// </summary>
 public sealed class MishimaDbOutboxTests
 {
